@@ -27,6 +27,54 @@ internal static class CameraCapture
   private const int SharingViolation = unchecked((int)0x80070020);
   private const int DeviceBusy = unchecked((int)0x800700AA);
 
+  /// <summary>
+  /// Lists the video capture devices Media Foundation knows; Id is the symbolic link TryRun opens.
+  /// </summary>
+  internal static CameraDevice[] FindDevices()
+  {
+    PInvoke.MFStartup(MediaFoundationVersion).ThrowOnFailure();
+    IMFAttributes? attributes = null;
+    try
+    {
+      attributes = VideoAttributes();
+      PInvoke.MFEnumDeviceSources(attributes, out var activates, out var count).ThrowOnFailure();
+      try
+      {
+        var devices = new CameraDevice[count];
+        for (var index = 0; index < devices.Length; index++)
+          devices[index] = ReadDevice(Marshal.ReadIntPtr(activates, index * IntPtr.Size));
+        return devices;
+      }
+      finally
+      {
+        // Every activation object carries a reference from the enumeration, released here even
+        // when reading one of them failed.
+        for (var index = 0; index < count; index++) Marshal.Release(Marshal.ReadIntPtr(activates, index * IntPtr.Size));
+        Marshal.FreeCoTaskMem(activates);
+      }
+    }
+    finally
+    {
+      Release(attributes);
+      PInvoke.MFShutdown();
+    }
+  }
+
+  private static CameraDevice ReadDevice(nint activate)
+  {
+    var device = (IMFAttributes)Marshal.GetObjectForIUnknown(activate);
+    try
+    {
+      device.GetAllocatedString(PInvoke.MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME, out var name, out _);
+      device.GetAllocatedString(PInvoke.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK, out var link, out _);
+      return new CameraDevice(name, link);
+    }
+    finally
+    {
+      Release(device);
+    }
+  }
+
   internal static bool TryRun(CameraDevice device, Action<byte[], int, int> showFrame, CancellationToken cancellation)
   {
     // A cancelled request counts as a normal stop, not as an unusable camera.

@@ -634,7 +634,7 @@ public partial class MainWindow : Window
         // The local test feed is used only in non-beta builds and only when the variable holds a
         // fully qualified path. In every other case the web feed is used.
         var manager = new UpdateManager(BuildEdition.IsBeta || !Path.IsPathFullyQualified(testFeed ?? "")
-            ? new Velopack.Sources.SimpleWebSource("https://downloads.update-feed.example/beta/")
+            ? new Velopack.Sources.SimpleWebSource(BuildEdition.UpdateFeed)
             : new Velopack.Sources.SimpleFileSource(new DirectoryInfo(testFeed!)));
         // Runs that were not installed through the updater, such as development builds, keep the
         // plain version label and hide the update controls.

@@ -53,8 +53,8 @@ internal sealed class MeterProvider(
             }
             // Clamps to ±1 after limiting; the changed flags count samples the limiter failed to
             // hold in range.
-            scaledLeft = Signal.ApplyGain(scaledLeft, 1, ref changedLeft);
-            scaledRight = Signal.ApplyGain(scaledRight, 1, ref changedRight);
+            scaledLeft = Signal.ApplyGain(scaledLeft, 1, out changedLeft);
+            scaledRight = Signal.ApplyGain(scaledRight, 1, out changedRight);
             if (changedLeft) {
                 clippedThisBlock++;
             }
