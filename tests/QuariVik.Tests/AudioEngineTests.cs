@@ -82,6 +82,26 @@ public class AudioEngineTests
     }
 
     [Fact]
+    public void ASoundCheckAtAnotherRateComesBackAtFortyEightKilohertz()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"quarivik-{Guid.NewGuid():N}.wav");
+        // 1 kHz at 24 kHz: read as 48 kHz without resampling it would sound at 2 kHz.
+        var clip = Enumerable.Range(0, 2400 * 2).Select(index => 0.5f * MathF.Sin(2 * MathF.PI * 1000 * (index / 2) / 24000f)).ToArray();
+        try
+        {
+            using (var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(24000, 2))) writer.WriteSamples(clip, 0, clip.Length);
+            using var engine = new AudioEngine(demoMode: false);
+            var sample = RunSoundCheck(engine, SoundCheck(SourceKind.TestTone, path));
+
+            var frames = sample.Length / 2;
+            Assert.True(frames > 9600, $"only {frames} frames recorded");
+            var crossings = Enumerable.Range(1, frames - 1).Count(frame => sample[(frame - 1) * 2] < 0 != sample[frame * 2] < 0);
+            Assert.InRange(crossings * 48000.0 / 2 / frames, 950, 1050);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void AFileThatCannotBeOpenedFailsTheStartAndLeavesNothingRunning()
     {
         using var engine = new AudioEngine(demoMode: false);
