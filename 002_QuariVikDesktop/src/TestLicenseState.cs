@@ -20,15 +20,20 @@ internal sealed class TestLicenseStore(bool beta)
         "QuariVik",
         FileName(beta));
 
+    /// <summary>
+    /// A state with a new device secret: 32 random bytes as lowercase hex.
+    /// </summary>
+    internal static TestLicenseState NewState() => new(
+        Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator
+            .GetBytes(32)));
+
     private static string FileName(bool beta) => beta ? "beta-license.dat" : "test-license.dat";
 
     internal TestLicenseState Load()
     {
         if (!File.Exists(_path))
         {
-            var created = new TestLicenseState(
-                Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator
-                    .GetBytes(32)));
+            var created = NewState();
             // The first Load writes the new secret at once, so later loads return the same device
             // secret.
             Save(created);

@@ -40,7 +40,7 @@ public partial class TestLicenseWindow : Window
         catch (Exception exception) when (exception is CryptographicException or InvalidDataException or JsonException or IOException)
         {
             // The unreadable file is replaced when a key is activated.
-            state = new TestLicenseState(Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)));
+            state = TestLicenseStore.NewState();
             Status.Text = $"Your saved {access} key couldn’t be read. Enter your key.";
             return;
         }
