@@ -23,6 +23,22 @@ internal sealed class ConstantSource(float left, float right, int rate = 48000) 
     }
 }
 
+/// <summary>
+/// A stereo IEEE float WAV file in the temporary folder, deleted on dispose.
+/// </summary>
+internal sealed class TemporaryWave : IDisposable
+{
+    public TemporaryWave(float[] samples, int rate)
+    {
+        using var writer = new WaveFileWriter(Path, WaveFormat.CreateIeeeFloatWaveFormat(rate, 2));
+        writer.WriteSamples(samples, 0, samples.Length);
+    }
+
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"quarivik-{Guid.NewGuid():N}.wav");
+
+    public void Dispose() => File.Delete(Path);
+}
+
 public class AudioEngineTests
 {
     private static AudioRequest SoundCheck(SourceKind kind, string? file = null) =>
@@ -66,39 +82,29 @@ public class AudioEngineTests
     [Fact]
     public void SoundCheckOfAFileLoopsIt()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"quarivik-{Guid.NewGuid():N}.wav");
         var clip = Enumerable.Range(0, 2400 * 2).Select(index => (index % 2 == 0 ? 1 : -1) * (index / 2) / 4800f).ToArray();
-        try
-        {
-            using (var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2))) writer.WriteSamples(clip, 0, clip.Length);
-            using var engine = new AudioEngine(demoMode: false);
-            var sample = RunSoundCheck(engine, SoundCheck(SourceKind.TestTone, path));
+        using var file = new TemporaryWave(clip, 48000);
+        using var engine = new AudioEngine(demoMode: false);
+        var sample = RunSoundCheck(engine, SoundCheck(SourceKind.TestTone, file.Path));
 
-            Assert.True(sample.Length > clip.Length * 3);
-            Assert.Equal(clip, sample[..clip.Length]);
-            Assert.Equal(clip, sample[(clip.Length * 2)..(clip.Length * 3)]);
-        }
-        finally { File.Delete(path); }
+        Assert.True(sample.Length > clip.Length * 3);
+        Assert.Equal(clip, sample[..clip.Length]);
+        Assert.Equal(clip, sample[(clip.Length * 2)..(clip.Length * 3)]);
     }
 
     [Fact]
     public void ASoundCheckAtAnotherRateComesBackAtFortyEightKilohertz()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"quarivik-{Guid.NewGuid():N}.wav");
         // 1 kHz at 24 kHz: read as 48 kHz without resampling it would sound at 2 kHz.
         var clip = Enumerable.Range(0, 2400 * 2).Select(index => 0.5f * MathF.Sin(2 * MathF.PI * 1000 * (index / 2) / 24000f)).ToArray();
-        try
-        {
-            using (var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(24000, 2))) writer.WriteSamples(clip, 0, clip.Length);
-            using var engine = new AudioEngine(demoMode: false);
-            var sample = RunSoundCheck(engine, SoundCheck(SourceKind.TestTone, path));
+        using var file = new TemporaryWave(clip, 24000);
+        using var engine = new AudioEngine(demoMode: false);
+        var sample = RunSoundCheck(engine, SoundCheck(SourceKind.TestTone, file.Path));
 
-            var frames = sample.Length / 2;
-            Assert.True(frames > 9600, $"only {frames} frames recorded");
-            var crossings = Enumerable.Range(1, frames - 1).Count(frame => sample[(frame - 1) * 2] < 0 != sample[frame * 2] < 0);
-            Assert.InRange(crossings * 48000.0 / 2 / frames, 950, 1050);
-        }
-        finally { File.Delete(path); }
+        var frames = sample.Length / 2;
+        Assert.True(frames > 9600, $"only {frames} frames recorded");
+        var crossings = Enumerable.Range(1, frames - 1).Count(frame => sample[(frame - 1) * 2] < 0 != sample[frame * 2] < 0);
+        Assert.InRange(crossings * 48000.0 / 2 / frames, 950, 1050);
     }
 
     [Fact]
@@ -261,15 +267,10 @@ public class RepeatingFileTests
     [Fact]
     public void AnEmptyFileGivesSilenceWithoutLoopingForever()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"quarivik-{Guid.NewGuid():N}.wav");
-        try
-        {
-            using (new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2))) { }
-            using var reader = new AudioFileReader(path);
-            var output = Enumerable.Repeat(1f, 64).ToArray();
-            Assert.Equal(64, new RepeatingFile(reader).Read(output, 0, 64));
-            Assert.All(output, sample => Assert.Equal(0f, sample));
-        }
-        finally { File.Delete(path); }
+        using var file = new TemporaryWave([], 48000);
+        using var reader = new AudioFileReader(file.Path);
+        var output = Enumerable.Repeat(1f, 64).ToArray();
+        Assert.Equal(64, new RepeatingFile(reader).Read(output, 0, 64));
+        Assert.All(output, sample => Assert.Equal(0f, sample));
     }
 }
