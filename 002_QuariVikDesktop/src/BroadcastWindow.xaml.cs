@@ -68,7 +68,14 @@ public partial class BroadcastWindow : Window
     }
 
     caption.MouseLeftButtonDown += DragFromCaption;
-    caption.MouseRightButtonUp += (_, e) => SystemCommands.ShowSystemMenu(this, caption.PointToScreen(e.GetPosition(caption)));
+    caption.MouseRightButtonUp += (_, e) =>
+    {
+      // ShowSystemMenu takes logical screen units and scales them by this window's DPI, so the
+      // physical point from PointToScreen is scaled back first.
+      var screen = caption.PointToScreen(e.GetPosition(caption));
+      var dpi = VisualTreeHelper.GetDpi(this);
+      SystemCommands.ShowSystemMenu(this, new Point(screen.X / dpi.DpiScaleX, screen.Y / dpi.DpiScaleY));
+    };
     caption.PreviewKeyDown += BroadcastKeyDown;
     // Clearing the field lets a later Loaded build a fresh caption after this one closes.
     caption.Closed += (_, _) => localCaption = null;

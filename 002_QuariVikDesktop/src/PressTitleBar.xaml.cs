@@ -3,6 +3,7 @@ using Windows.Win32.UI.WindowsAndMessaging;
 
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace QuariVik.Desktop;
 
@@ -81,9 +82,11 @@ public partial class PressTitleBar : UserControl
 
     void ShowWindowMenu(object sender, RoutedEventArgs e)
     {
-        // The menu opens at the bottom-left corner of the button, in screen coordinates.
+        // The menu opens at the bottom-left corner of the button. ShowSystemMenu takes logical
+        // screen units, so the physical point is scaled back by the window's DPI.
         var point = SystemMenuButton.PointToScreen(
             new Point(0, SystemMenuButton.ActualHeight));
-        SystemCommands.ShowSystemMenu(CaptionWindow, point);
+        var dpi = VisualTreeHelper.GetDpi(CaptionWindow);
+        SystemCommands.ShowSystemMenu(CaptionWindow, new Point(point.X / dpi.DpiScaleX, point.Y / dpi.DpiScaleY));
     }
 }

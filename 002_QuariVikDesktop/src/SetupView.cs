@@ -214,6 +214,7 @@ public partial class SetupView : UserControl, IComponentConnector
         installing = true;
         InstallButton.IsEnabled = false;
         InstallOutputButton.IsEnabled = false;
+        CableButton.IsEnabled = false;
         UpdateButtons();
         ActionStatus.Text = "If Windows asks, approve the QuariVik ASIO Tap installer.";
         try
@@ -244,6 +245,7 @@ public partial class SetupView : UserControl, IComponentConnector
         installing = true;
         InstallButton.IsEnabled = false;
         InstallOutputButton.IsEnabled = false;
+        CableButton.IsEnabled = false;
         UpdateButtons();
         ActionStatus.Text = "Approve the Windows prompt to install the QuariVik Broadcast output.";
         try
