@@ -237,7 +237,7 @@ internal sealed class AudioEngine(bool demoMode) : IDisposable
         var bytes = new byte[samples.Length * sizeof(float)];
         Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
         using var stream = new RawSourceWaveStream(bytes, 0, bytes.Length, WaveFormat.CreateIeeeFloatWaveFormat(rate, 2));
-        var resampler = new WdlResamplingSampleProvider(stream.ToSampleProvider(), SoundCheckRate);
+        var resampler = Resample(stream.ToSampleProvider(), SoundCheckRate);
         var resampled = new List<float>();
         var block = new float[SoundCheckRate / 10 * 2];
         for (int read; (read = resampler.Read(block, 0, block.Length)) > 0;) resampled.AddRange(block.AsSpan(0, read & ~1));
