@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> busyCameras = new(StringComparer.OrdinalIgnoreCase);
     private CancellationTokenSource? cameraSession;
     private const string MissingMixCable = "Open Set Up Help and select Setup Virtual Cable.";
-    private bool signalCheckRunning;
+    private bool soundCheckRunning;
     private AudioDevice? mixOutput;
     private AudioDevice? mixRecordingEndpoint;
     private readonly bool microphoneSuppressionAvailable = MicrophoneNoiseSuppression.IsAvailable();
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         || device.Name.StartsWith("CABLE Output", StringComparison.OrdinalIgnoreCase)
         || device.AdapterName?.Contains("VB-Audio Virtual Cable", StringComparison.OrdinalIgnoreCase) == true;
 
-    private string? GetSignalCheckIssue()
+    private string? GetSoundCheckIssue()
     {
         // Only a recording-endpoint guitar source can collide with the microphone. The ASIO tap
         // and the test tone never share a device with it.
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
                 && guitar.Id == mixRecordingEndpoint?.Id
             ? "Select a different guitar input. Using " + MixMicrophoneName
                 + " here would feed the mix back into itself." : null;
-        return CombineIssues(GetSignalCheckIssue(), issue);
+        return CombineIssues(GetSoundCheckIssue(), issue);
     }
 
     private void UpdateMicrophoneMixAvailability()
@@ -448,12 +448,12 @@ public partial class MainWindow : Window
         // still allows stopping the mix. A playing sample blocks both buttons.
         PressRoutingToolTip.SetStartAvailability(MixButton,
             previewPlayback is not null ? "Select Stop sample before starting."
-            : engine.Running ? signalCheckRunning ? "Stop the sound check before starting the mix." : null
+            : engine.Running ? soundCheckRunning ? "Stop the sound check before starting the mix." : null
             : GetMixStartIssue());
         PressRoutingToolTip.SetStartAvailability(SoundCheckButton,
             previewPlayback is not null ? "Select Stop sample before starting."
-            : engine.Running ? signalCheckRunning ? null
-                : "Select Stop Mic Mixing before running Sound Check. You can still watch the meters." : GetSignalCheckIssue());
+            : engine.Running ? soundCheckRunning ? null
+                : "Select Stop Mic Mixing before running Sound Check. You can still watch the meters." : GetSoundCheckIssue());
     }
 
     private void ToggleMicrophoneMix(object sender, RoutedEventArgs e)
@@ -462,7 +462,7 @@ public partial class MainWindow : Window
         // its own button.
         if (engine.Running)
         {
-            if (!signalCheckRunning) StopFeed();
+            if (!soundCheckRunning) StopFeed();
             return;
         }
         if (GetMixStartIssue() is { } issue)
@@ -478,7 +478,7 @@ public partial class MainWindow : Window
     {
         if (engine.Running)
         {
-            if (signalCheckRunning)
+            if (soundCheckRunning)
             {
                 // The recorded sample is taken before StopFeed. Stopping the engine first could
                 // lose the captured audio.
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
             }
             return;
         }
-        if (GetSignalCheckIssue() is { } issue)
+        if (GetSoundCheckIssue() is { } issue)
         {
             Status.Text = issue;
             return;
@@ -532,7 +532,7 @@ public partial class MainWindow : Window
             && output is not null);
         PreviewOutputBox.IsEnabled = !engine.Running && !playing;
         PreviewPlaybackStatus.Text = playing ? "Playing the sample."
-            : signalCheckRunning ? "Select Stop sound check when ready."
+            : soundCheckRunning ? "Select Stop sound check when ready."
             : soundCheckSample.Length == 0 ? "Select Test guitar + mic."
             : output is null ? "Choose headphones under Listen on."
             : "Select Play sample to hear your mix.";
@@ -838,7 +838,7 @@ public partial class MainWindow : Window
         // shown.
         engine.MicrophoneFaulted += error => Dispatcher.BeginInvoke(() =>
         {
-            if (engine.Running && IsMicrophoneMix) ShowMicrophoneError((signalCheckRunning
+            if (engine.Running && IsMicrophoneMix) ShowMicrophoneError((soundCheckRunning
                 ? "The mic stopped during the test. Select Stop sound check, then check your mic. "
                 : "The mic stopped. Guitar is still going through. Select Stop Mic Mixing, then check your mic. ")
                 + error);
@@ -1049,7 +1049,7 @@ public partial class MainWindow : Window
                 processId = host.ProcessId;
             }
             engine.Gain = (float)GainSlider.Value;
-            signalCheckRunning = checkOnly;
+            soundCheckRunning = checkOnly;
             if (IsMicrophoneMix) ShowMicrophoneError(null);
             var micInput = IsMicrophoneMix ? MicrophoneBox.SelectedItem as AudioDevice : null;
             // The channel index is sent only for Direct guitar; other sources get 0. Suppression
@@ -1194,19 +1194,19 @@ public partial class MainWindow : Window
     {
         // Read before engine.Stop and before the flag resets, so the status text names the feed
         // that actually stopped.
-        var wasSignalCheck = signalCheckRunning;
+        var wasSoundCheck = soundCheckRunning;
         engine.Stop();
-        signalCheckRunning = false;
+        soundCheckRunning = false;
         SetRunning(false);
-        Status.Text = wasSignalCheck ? "Sound check stopped." : IsMicrophoneMix ? "Microphone Mix stopped." : "Broadcast stopped.";
+        Status.Text = wasSoundCheck ? "Sound check stopped." : IsMicrophoneMix ? "Microphone Mix stopped." : "Broadcast stopped.";
         UpdateMeters();
     }
 
     private void SetRunning(bool running)
     {
         BroadcastButton.Content = running ? "Stop Broadcast" : "Start Broadcast";
-        MixButton.Content = running && !signalCheckRunning ? "Stop Mic Mixing" : "Start Mic Mixing";
-        SoundCheckButton.Content = running && signalCheckRunning ? "Stop sound check" : "Test guitar + mic";
+        MixButton.Content = running && !soundCheckRunning ? "Stop Mic Mixing" : "Start Mic Mixing";
+        SoundCheckButton.Content = running && soundCheckRunning ? "Stop sound check" : "Test guitar + mic";
         UpdateFeedIndicator(running);
         SourceBox.IsEnabled = InputBox.IsEnabled = InputChannelBox.IsEnabled = OutputBox.IsEnabled
             = RefreshButton.IsEnabled = !running;
@@ -1222,7 +1222,7 @@ public partial class MainWindow : Window
     private void UpdateFeedIndicator(bool running)
     {
         FeedState.Text = running
-            ? signalCheckRunning ? "Sound Check running" : engine.Muted ? "Output muted"
+            ? soundCheckRunning ? "Sound Check running" : engine.Muted ? "Output muted"
                 : IsMicrophoneMix ? "Microphone Mix running" : "Broadcast running" : "Stopped";
         FeedLamp.Fill = running && !engine.Muted ? Brushes.ForestGreen : Brushes.Gray;
     }

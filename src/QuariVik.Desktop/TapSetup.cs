@@ -33,8 +33,8 @@ internal static class TapSetup
     // Lists other registered ASIO drivers whose server DLL exists on disk.
     internal static Driver[] FindDrivers()
     {
-        using var natmlm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var asio = natmlm.OpenSubKey(@"SOFTWARE\ASIO");
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var asio = hklm.OpenSubKey(@"SOFTWARE\ASIO");
         if (asio is null) return [];
         var drivers = new List<Driver>();
         foreach (var name in asio.GetSubKeyNames())
@@ -44,7 +44,7 @@ internal static class TapSetup
             if (!Guid.TryParse(Value(asio, name, "CLSID"), out var id)
                 || id == Guid.Parse(ClassId) || id == Guid.Empty) continue;
             string root = @"SOFTWARE\Classes\CLSID\" + id.ToString("B") + @"\InprocServer32";
-            var path = Value(natmlm, root, "");
+            var path = Value(hklm, root, "");
             // Registry paths may be quoted, so quotes are trimmed before checking that the DLL
             // exists.
             if (path is null || !File.Exists(path.Trim('"'))) continue;
