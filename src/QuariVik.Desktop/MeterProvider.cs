@@ -24,9 +24,9 @@ internal sealed class MeterProvider(
         // sides at half level.
         if (center) {
             for (var index = offset; index + 1 < offset + read; index += 2) {
-                var lead = float.IsFinite(output[index]) ? output[index] : 0;
-                var rhythm = float.IsFinite(output[index + 1]) ? output[index + 1] : 0;
-                var centered = (lead + rhythm) / 2;
+                var leftSample = float.IsFinite(output[index]) ? output[index] : 0;
+                var rightSample = float.IsFinite(output[index + 1]) ? output[index + 1] : 0;
+                var centered = (leftSample + rightSample) / 2;
                 output[index] = output[index + 1] = centered;
             }
         }
@@ -43,8 +43,6 @@ internal sealed class MeterProvider(
         var measuredRight = 0f;
         long clippedThisBlock = 0;
         var limitedThisBlock = false;
-        var changedLeft = false;
-        var changedRight = false;
         for (var index = 0; index + 1 < read; index += 2) {
             var scaledLeft = Scale(output[offset + index], gain);
             var scaledRight = Scale(output[offset + index + 1], gain);
@@ -53,8 +51,8 @@ internal sealed class MeterProvider(
             }
             // Clamps to ±1 after limiting; the changed flags count samples the limiter failed to
             // hold in range.
-            scaledLeft = Signal.ApplyGain(scaledLeft, 1, out changedLeft);
-            scaledRight = Signal.ApplyGain(scaledRight, 1, out changedRight);
+            scaledLeft = Signal.ApplyGain(scaledLeft, 1, out var changedLeft);
+            scaledRight = Signal.ApplyGain(scaledRight, 1, out var changedRight);
             if (changedLeft) {
                 clippedThisBlock++;
             }

@@ -28,10 +28,9 @@ sealed class RecordingSource : IDisposable
             // Event sync with a 20 ms buffer keeps capture latency low.
             capture = new WasapiCapture(device, useEventSync: true, audioBufferMillisecondsLength: 20);
             WaveFormat format = capture.WaveFormat;
-            int channels = format.Channels;
             // inputChannel is compared with the channel count, so 0 and values up to the count
             // pass.
-            if (channels is not 1 and not 2) throw new InvalidOperationException(channelError);
+            if (format.Channels is not 1 and not 2) throw new InvalidOperationException(channelError);
             if (inputChannel > format.Channels)
                 throw new InvalidOperationException(
                     $"This device does not expose Input {inputChannel}. Choose another input channel.");
