@@ -80,8 +80,8 @@ public partial class App : WpfApplication
             catch (Exception exception) { MessageBox.Show(exception.Message, "Setup Virtual Cable", MessageBoxButton.OK, MessageBoxImage.Error); Shutdown(1); }
             return;
         }
-        var installTap = e.Args is ["--install-quarivik-asio-tap"];
-        if (installTap || e.Args is ["--install-quarivik-broadcast-output"])
+        var installTap = e.Args is [TapSetup.InstallArgument];
+        if (installTap || e.Args is [BroadcastDriverSetup.InstallArgument])
         {
             var title = installTap ? "QuariVik ASIO tap setup" : "QuariVik Broadcast setup";
             // Exit code 3010 is the Windows "success, reboot required" code, returned only when

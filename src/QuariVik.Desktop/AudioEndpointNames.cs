@@ -54,7 +54,7 @@ internal static class AudioEndpointNames
     {
         // The caller allocates this string and frees it after the call, whether the call succeeds
         // or fails.
-        var value = new StringPropVariant { Type = 31, Text = Marshal.StringToCoTaskMemUni(name) };
+        var value = new StringPropVariant { Type = (ushort)VarEnum.VT_LPWSTR, Text = Marshal.StringToCoTaskMemUni(name) };
         // A failing HRESULT is turned into an exception.
         try { Marshal.ThrowExceptionForHR(policy.SetPropertyValue(endpointId, false, key, value)); }
         finally { Marshal.FreeCoTaskMem(value.Text); }

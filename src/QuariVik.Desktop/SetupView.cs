@@ -3,13 +3,12 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
 namespace QuariVik.Desktop;
 
-public partial class SetupView : UserControl, IComponentConnector
+public partial class SetupView : UserControl
 {
     /// <summary>
     /// Order matches the SourcePicker items in the XAML, so a picker index maps straight to a
@@ -221,7 +220,7 @@ public partial class SetupView : UserControl, IComponentConnector
         {
             // A null result means the prompt was cancelled, 0 success, anything else a failed
             // install.
-            ActionStatus.Text = await TapSetup.RequestInstallAsync("--install-quarivik-asio-tap") switch
+            ActionStatus.Text = await TapSetup.RequestInstallAsync(TapSetup.InstallArgument) switch
             {
                 0 => "ASIO Tap is ready. Open your amp sim or DAW and choose QuariVik ASIO Tap as the driver.",
                 null => "ASIO Tap setup was cancelled.",
@@ -250,7 +249,7 @@ public partial class SetupView : UserControl, IComponentConnector
         ActionStatus.Text = "Approve the Windows prompt to install the QuariVik Broadcast output.";
         try
         {
-            ActionStatus.Text = await TapSetup.RequestInstallAsync("--install-quarivik-broadcast-output") switch
+            ActionStatus.Text = await TapSetup.RequestInstallAsync(BroadcastDriverSetup.InstallArgument) switch
             {
                 0 => "Broadcast output installed. Check again if Windows is still discovering the device.",
                 3010 => "Restart Windows to finish installing the broadcast output.",
